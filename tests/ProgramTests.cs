@@ -93,11 +93,11 @@ namespace DriverUninstaller.Tests
         [Fact]
         public void PrintsTheVersionAndAsksAgainUntilX()
         {
-            var Registration = Register("0x00050123 0x00020001");
+            var Registration = Register("0x00051000 0x00021001");
 
             var Output = Run("z\nx\n");
 
-            Assert.Contains("Driver v5.291.2.1 is installed.", Output);
+            Assert.Contains("Driver v5.4096.2.4097 is installed.", Output);
             Assert.Contains("Invalid input - try again.", Output);
             Assert.Equal(Registration, File.ReadAllText(RegistrationFile));
         }

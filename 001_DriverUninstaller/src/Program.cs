@@ -44,13 +44,13 @@ namespace Driver_Uninstaller
 
             if (Status)
             {
-                // The major number is the high 16 bits and the minor is taken from the low 12 bits
-                // only; e.g. Version 0x00050123 prints as 5.291.
+                // The major number is the high 16 bits and the minor is the low 16 bits; e.g.
+                // Version 0x00050123 prints as 5.291.
                 Console.WriteLine("Driver v{0}.{1}.{2}.{3} is installed. Enter U to uninstall or X to exit.",
                     Version >> 16,
-                    Version & 0xFFF,
+                    Version & 0xFFFF,
                     DevDrvVersion >> 16,
-                    DevDrvVersion & 0xFFF);
+                    DevDrvVersion & 0xFFFF);
 
                 while (true)
                 {
