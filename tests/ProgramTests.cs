@@ -30,8 +30,9 @@ namespace DriverUninstaller.Tests
 
         private string Register(string Line)
         {
-            File.WriteAllText(RegistrationFile, ProductName + " " + Line + "\n");
-            return File.ReadAllText(RegistrationFile);
+            var Registration = ProductName + " " + Line + "\n";
+            File.WriteAllText(RegistrationFile, Registration);
+            return Registration;
         }
 
         private string Run(string Input, string Package = null)

@@ -22,14 +22,14 @@ namespace CallbackFS
             return File.Exists(RegistrationFile) ? File.ReadAllLines(RegistrationFile) : new string[0];
         }
 
-        private static string[] FindRegistration(string ProductName)
+        private static string[] FindRegistration(string[] Registrations, string ProductName)
         {
-            return ReadRegistrations().Select(Line => Line.Split(' ')).FirstOrDefault(Fields => Fields[0] == ProductName);
+            return Registrations.Select(Line => Line.Split(' ')).FirstOrDefault(Fields => Fields[0] == ProductName);
         }
 
         public static void GetModuleStatus(string ProductName, int Module, ref bool Installed, ref int Version, ref int DevDrvVersion, ref SERVICE_STATUS ServiceStatus)
         {
-            var Fields = FindRegistration(ProductName);
+            var Fields = FindRegistration(ReadRegistrations(), ProductName);
             Installed = Fields != null;
 
             if (Installed)
@@ -46,8 +46,9 @@ namespace CallbackFS
                 throw new InvalidDataException(CabPath + " is not a cabinet file.");
             }
 
-            var Fields = FindRegistration(ProductName);
-            File.WriteAllLines(RegistrationFile, ReadRegistrations().Where(Line => Line.Split(' ')[0] != ProductName));
+            var Registrations = ReadRegistrations();
+            var Fields = FindRegistration(Registrations, ProductName);
+            File.WriteAllLines(RegistrationFile, Registrations.Where(Line => Line.Split(' ')[0] != ProductName));
             RebootNeeded = Fields != null && Fields.Last() == "loaded" ? 1u : 0u;
         }
 
