@@ -56,10 +56,10 @@ namespace Driver_Uninstaller
                 {
                     var Input = Console.ReadLine();
 
-                    // ReadLine returns null once input is closed, so this would throw rather than
-                    // loop.
-                    switch (Input.ToLower())
+                    // ReadLine returns null once input is closed, which exits as X does.
+                    switch (Input?.ToLower())
                     {
+                        case null:
                         case "x":
                             goto Exit;
 
