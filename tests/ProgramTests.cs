@@ -25,7 +25,7 @@ namespace DriverUninstaller.Tests
 
         private static string ProgramSource([CallerFilePath] string TestFile = "")
         {
-            return Path.Combine(Path.GetDirectoryName(TestFile), "../001_DriverUninstaller/src/Program.cs");
+            return Path.Combine(Path.GetDirectoryName(TestFile), "../Driver_Uninstaller/Program.cs");
         }
 
         private string Register(string Line)
