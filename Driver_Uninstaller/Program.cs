@@ -23,7 +23,7 @@ namespace Driver_Uninstaller
             }
 
             Console.WriteLine("Checking driver status...");
-            var Status = false;
+            var Installed = false;
             var Version = 0;
             var DevDrvVersion = 0;
             var ServiceStatus = new SERVICE_STATUS();
@@ -32,7 +32,7 @@ namespace Driver_Uninstaller
             {
                 // The same product name must be used here and in Uninstall, since it identifies
                 // which registration of the shared driver is queried and removed.
-                CallbackFileSystem.GetModuleStatus("FATXplorer", 2, ref Status, ref Version, ref DevDrvVersion, ref ServiceStatus);
+                CallbackFileSystem.GetModuleStatus("FATXplorer", 2, ref Installed, ref Version, ref DevDrvVersion, ref ServiceStatus);
             }
             catch (Exception e)
             {
@@ -42,7 +42,7 @@ namespace Driver_Uninstaller
                 return;
             }
 
-            if (Status)
+            if (Installed)
             {
                 // The major number is the high 16 bits and the minor is the low 16 bits; e.g.
                 // Version 0x00050123 prints as 5.291.
@@ -76,12 +76,12 @@ namespace Driver_Uninstaller
                                 }
                                 else
                                 {
-                                    uint OptionFlags = 0;
-                                    CallbackFileSystem.Uninstall("cbfs.cab", "FATXplorer", string.Empty, ref OptionFlags);
+                                    uint RebootNeeded = 0;
+                                    CallbackFileSystem.Uninstall("cbfs.cab", "FATXplorer", string.Empty, ref RebootNeeded);
 
                                     // Any nonzero flag from Uninstall means a reboot is pending;
                                     // zero means removal finished now.
-                                    if (OptionFlags != 0)
+                                    if (RebootNeeded != 0)
                                     {
                                         Console.WriteLine("You must restart your computer to finish uninstalling the driver. Press R to restart or X to exit without restarting.");
 
